@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace OutilServices
+{
+    public partial class App : Application
+    {
+    }
+}
