@@ -145,6 +145,7 @@ namespace OutilServices
         {
             try
             {
+                bool erreur = false;
                 Progress.Value = Progress.Maximum;
                 foreach (string ServiceCyvelixWebName in ListServiceCyvelixWebName)
                 {
@@ -160,7 +161,7 @@ namespace OutilServices
                         }
                         catch
                         {
-                            // ignored
+                            erreur = true;
                         }
                     }
                 }
@@ -169,11 +170,18 @@ namespace OutilServices
                 {
                     foreach (Process proc in Process.GetProcessesByName(process))
                     {
-                        proc.Kill();
+                        try
+                        {
+                            proc.Kill();
+                        }
+                        catch
+                        {
+                            // ignored
+                        }
                     }
                 }
 
-                infoLabel.Content = @"Tous les services sont arrêtés.";
+                infoLabel.Content = erreur ? @"Certains services n'ont pas pu être arrêtés." : @"Tous les services sont arrêtés.";
                 Progress.Value = Progress.Minimum;
             }
             catch
@@ -184,6 +192,7 @@ namespace OutilServices
 
         private async Task Button_Services_StartAsync()
         {
+            bool erreur = false;
             Progress.Value = Progress.Minimum;
             foreach (string ServiceCyvelixWebName in ListServiceCyvelixWebName)
             {
@@ -210,13 +219,13 @@ namespace OutilServices
                     }
                     catch
                     {
-                        // ignored
+                        erreur = true;
                     }
                 }
             }
 
             Progress.Value = Progress.Maximum;
-            infoLabel.Content = @"Tous les services sont démarrés.";
+            infoLabel.Content = erreur ? @"Certains services n'ont pas pu être démarrés." : @"Tous les services sont démarrés.";
 
             if (Process.GetProcessesByName("Cyvelix").Length == 0)
             {
@@ -236,11 +245,11 @@ namespace OutilServices
             try
             {
                 service.Stop();
-                service.WaitForStatus(ServiceControllerStatus.StopPending, TimeSpan.FromSeconds(TimeOutActionService));
+                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(TimeOutActionService));
             }
             catch
             {
-                // ignored
+                throw;
             }
         }
 
@@ -253,7 +262,7 @@ namespace OutilServices
             }
             catch
             {
-                // ignored
+                throw;
             }
         }
     }
