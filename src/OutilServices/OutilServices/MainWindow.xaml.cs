@@ -242,28 +242,14 @@ namespace OutilServices
 
         private void Service_Stop(ServiceController service)
         {
-            try
-            {
-                service.Stop();
-                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(TimeOutActionService));
-            }
-            catch
-            {
-                throw;
-            }
+            service.Stop();
+            service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(TimeOutActionService));
         }
 
         private void Service_Start(ServiceController service)
         {
-            try
-            {
-                service.Start();
-                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(TimeOutActionService));
-            }
-            catch
-            {
-                throw;
-            }
+            service.Start();
+            service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(TimeOutActionService));
         }
     }
 }
